@@ -331,7 +331,7 @@ public class Matrix
 		if(rank == m.row & rank == m.column) {
 			mm = Inverse(m);
 		}
-		else if(m.row > m.column & rank > m.column)
+		else if(m.row > m.column & rank == m.column)
 		{
 			// Tall case, (mᵀm)⁻¹mᵀ.
 			mm = Inverse(Transpose(m)*m)*Transpose(m);

@@ -87,7 +87,9 @@ namespace Filter
 				}
 			}
 			//2値化閾値を返す
-			return vmax_i;
+			// Levels up to vmax_i form the lower class, and Do keeps values equal to the
+			// threshold as object, so the threshold is the first level of the upper class.
+			return vmax_i + 1;
 		}
 		public static NSDataSet.CImage Do( 
               NSDataSet.CImage InputCImage ,

@@ -497,7 +497,7 @@ namespace Filter
 
             for (j = 0; j < Y; j++)
             {
-                for (i = 1; i < X; i++)
+                for (i = 0; i < X; i++)
                 {
                     if (coin[j * X + i] > 0.0)
                         us_img[j * X + i] = (ushort)(coin[j * X + i] * 65535.0);

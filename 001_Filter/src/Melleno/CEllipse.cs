@@ -136,8 +136,9 @@ namespace Melleno
             }
             else
             {
-                vecs[0] = Math.Sqrt(B1);
-                vecs[1] = 0;
+                // 軸が座標軸に沿う場合は、二次モーメントの大きい方が長軸
+                vecs[0] = (integral_xx >= integral_yy) ? Math.Sqrt(B1) : 0;
+                vecs[1] = (integral_xx >= integral_yy) ? 0 : Math.Sqrt(B1);
             }
 
             // 中心から長軸方向の前後それぞれの最大距離

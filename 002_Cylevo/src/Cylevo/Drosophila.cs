@@ -468,10 +468,10 @@ namespace Cylevo
 			double vn=Math.Sqrt(v*v);
 			double rn=vn/3;
 			double rot=0.5*Math.PI;
-			// Only v.x is checked before dividing by v.y. When v.x is 0 the angle stays π/2; when
-			// v.x is nonzero and v.y is 0, the division gives ±Infinity and Atan returns ±π/2.
+			// rot is the angle of fly 2's body from the x axis; when v.x is 0 the body is upright
+			// and the angle stays π/2.
 			if(v.x!=0)
-				rot=Math.Atan(v.x/v.y);
+				rot=Math.Atan(v.y/v.x);
 			double cos=Math.Cos(rot);
 			double sin=Math.Sin(rot);
 			double angle_inc=2/((vn+rn)*4);
