@@ -743,9 +743,11 @@ namespace Cylevo
 				{
 					int kkk=k;
 					kkk++;
-					water++;
-					tempboul.SwapSignal((ushort)kkk,(ushort)water);
+					// Label kkk becomes water+kkk; from the highest label down, a new value is
+					// never a label that is still to be renumbered.
+					tempboul.SwapSignal((ushort)kkk,(ushort)(water+kkk));
 				}
+				water+=labelnum;
 
 				// Pixels marked 0xffff as outside are set back to 0 before the new basin labels
 				// are added, so only the labels and empty pixels go on to the next level.
