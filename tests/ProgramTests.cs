@@ -314,6 +314,24 @@ namespace Cylevo.Tests
         }
 
         [Fact]
+        public void Report_WithDispImageOnWaitsUntilTheWindowsAreClosed()
+        {
+            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylevo.ini");
+            string ini = WriteIni(File.ReadAllText(shipped).Replace("DispImageOn=0", "DispImageOn=1"));
+            string report = null;
+            try
+            {
+                List<string> windows = Scene.CloseWindows(() => report = RunMain(ini, Scene.Raw(Scene.Background()), Scene.Raw(Scene.Photo(50, 80, 0.3, 150, 120, 0, 240, 90, 0.8))));
+                Assert.Equal(3, windows.Count(t => t.StartsWith("回転補正")));
+                Assert.Contains("1\t0/1", report);
+            }
+            finally
+            {
+                CGlobalCommon.DispImageOn = false;
+            }
+        }
+
+        [Fact]
         public void ShowImages_DispImageOpensAViewerOnlyWhenOn()
         {
             CImage img = new CImage(151, 40);
