@@ -9,23 +9,16 @@ namespace SimpleAnalysis
     /// </summary>
     public class FViewer : Form
     {
-        private CImage img;
-
         /// <summary>
         /// 表示する画像。設定すると窓の大きさを画像に合わせて表示する。
         /// </summary>
         public CImage Img
         {
-            get
-            {
-                return img;
-            }
             set
             {
-                img = value;
-                BackgroundImage = CGlobalCommon.MakeBitMap(img);
+                BackgroundImage = CGlobalCommon.MakeBitMap(value);
                 BackgroundImageLayout = ImageLayout.None;
-                ClientSize = new Size(img.X, img.Y);
+                ClientSize = new Size(value.X, value.Y);
             }
         }
     }
