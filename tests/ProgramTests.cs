@@ -14,6 +14,9 @@ namespace Cylevo.Tests
 {
     public class ProgramTests
     {
+        /// <summary>The Cylevo.ini that the build puts beside the exe.</summary>
+        private static readonly string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylevo.ini");
+
         private static string WriteIni(string text)
         {
             string path = Path.Combine(Path.GetTempPath(), "cylevo" + Guid.NewGuid().ToString("N") + ".ini");
@@ -266,7 +269,6 @@ namespace Cylevo.Tests
         [Fact]
         public void Report_PrintsEveryFlyAndTheChainsOfEachContainer()
         {
-            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylevo.ini");
             double[] flies = { 50, 80, 0.3, 40, 150, 1.2, 60, 220, -0.5, 130, 120, 0, 167, 120, 0, 150, 200, 1.2, 240, 90, 0.8, 250, 160, 2.0, 235, 230, 0.1 };
             string photo = Scene.Raw(Scene.Photo(flies));
 
@@ -306,7 +308,6 @@ namespace Cylevo.Tests
             }
 
             string report = null;
-            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylevo.ini");
             Assert.Equal(new[] { "Background image" }, Scene.CloseWindows(() => report = RunMain(shipped)));
             Assert.Equal("", report);
             Assert.Equal(new[] { "Photo" }, Scene.CloseWindows(() => report = RunMain(shipped, Scene.Raw(Scene.Background()))));
@@ -316,7 +317,6 @@ namespace Cylevo.Tests
         [Fact]
         public void Report_WithDispImageOnWaitsUntilTheWindowsAreClosed()
         {
-            string shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cylevo.ini");
             string ini = WriteIni(File.ReadAllText(shipped).Replace("DispImageOn=0", "DispImageOn=1"));
             string report = null;
             try
