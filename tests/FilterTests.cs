@@ -35,6 +35,10 @@ namespace Cylevo.Tests
             CImage back = new CImage(Scene.Raw(img));
             Assert.Equal(new[] { 64, 64, 65535, 0, 1234 }, new[] { back.X, back.Y, back.GetSignal(1, 2), back.GetSignal(3, 4), back.GetSignal(63, 63) });
             Assert.Equal(0, back.GetSignal(64, 0));
+            CImage wide = new CImage(1920, 768);
+            wide.SetSignal(9, 1919, 0);
+            back = new CImage(Scene.Raw(wide));
+            Assert.Equal(new[] { 1920, 768, 9 }, new[] { back.X, back.Y, back.GetSignal(1919, 0) });
 
             CImage a = Image(2, 2, 60000, 100, 5, 7);
             CImage b = Image(2, 2, 10000, 300, 1, 7);
@@ -80,6 +84,22 @@ namespace Cylevo.Tests
         }
 
         [Fact]
+        public void CImage_SpillFileNamesDifferAcrossThreads()
+        {
+            string[][] names = { new string[100000], new string[100000] };
+            System.Threading.Thread[] threads = names.Select(n => new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < n.Length; i++)
+                    n[i] = CImage.TickTimeCounter();
+            })).ToArray();
+            foreach (System.Threading.Thread t in threads)
+                t.Start();
+            foreach (System.Threading.Thread t in threads)
+                t.Join();
+            Assert.Equal(200000, names.SelectMany(n => n).Distinct().Count());
+        }
+
+        [Fact]
         public void CSpotInfo_XmlExportImportSaveClearLoadAndCopy()
         {
             CSpotInfo spot = new CSpotInfo { x = 1.5, heady = 2, area = 170, theta = 0.3, x_max = 9, imagename = "p.raw", CaseNo = 2, No = 1, chain = true, Comment = "c" };
@@ -98,16 +118,32 @@ namespace Cylevo.Tests
             Assert.Equal(7, spot.hae.img[0]);
             Assert.Equal(spot.theta, copy.theta);
 
+            Func<string[]> swapFiles = () => Directory.GetFiles(".", "*.csv").Where(f => f.Contains("Temporary2")).ToArray();
+            string[] before = swapFiles();
             spot.SaveClear();
             Assert.Null(spot.hae);
+            // A copy of a saved record can load its image after the original has loaded its own.
+            CSpotInfo saved = spot.Copy();
             spot.Load();
             Assert.Equal(new ushort[] { 7, 8 }, spot.hae.img);
+            saved.Load();
+            Assert.Equal(new ushort[] { 7, 8 }, saved.hae.img);
+            Assert.Empty(swapFiles().Except(before));
 
-            // A record without an image keeps what it read before the image.
-            new CSpotInfo { x = 4 }.Export(xml);
+            // A swap file that cannot be read back is reported and kept.
+            spot.SaveClear();
+            string swap = Assert.Single(swapFiles().Except(before));
+            File.WriteAllText(swap, "not a record");
+            Assert.ThrowsAny<Exception>(() => spot.Load());
+            Assert.True(File.Exists(swap));
+            File.Delete(swap);
+
+            // A record without an image reads back without one; a missing file is reported.
+            new CSpotInfo { x = 4, Comment = "d" }.Export(xml);
             back.Import(xml);
-            Assert.Equal(4, back.x);
-            Assert.Equal(new ushort[] { 7, 8 }, back.hae.img);
+            Assert.Equal(new object[] { 4.0, "d" }, new object[] { back.x, back.Comment });
+            Assert.Null(back.hae);
+            Assert.Throws<FileNotFoundException>(() => back.Import(xml + ".missing"));
         }
 
         private static Matrix M(int row, int column, params double[] values)
@@ -140,6 +176,7 @@ namespace Cylevo.Tests
             Same(M(3, 3, 0, 0, 1, 0, 1, 0, 1, 0, 0), Matrix.Inverse(M(3, 3, 0, 0, 1, 0, 1, 0, 1, 0, 0)));
             Assert.Equal(1, Matrix.Rank(M(2, 2, 1, 2, 2, 4)));
             Assert.Equal(2, Matrix.Rank(M(3, 2, 1, 0, 0, 1, 1, 1)));
+            Assert.Equal(1, Matrix.Rank(M(3, 3, 0, 0, 1, 0, 0, 1, 0, 0, 0)));
         }
 
         [Fact]
@@ -233,6 +270,10 @@ namespace Cylevo.Tests
             CLabeling.Point u = centre[lbl.GetSignal(1, 1) - 1];
             Assert.Equal(new[] { 2, 2 }, new[] { u.X, u.Y });
 
+            // Two dots of one row joined only through the row below make one blob.
+            CImage thin = Image(5, 4, 0, 0, 0, 0, 0, 0, 1, 0, 1, 0, 0, 1, 1, 1, 0);
+            Assert.Equal("1", CLabeling.Do(ref thin).Comment);
+
             CImage gaps = Image(4, 1, 0, 3, 7, 3);
             CImage re = CLabeling.DoRelabel(ref gaps);
             Assert.Equal(new ushort[] { 0, 1, 2, 1 }, re.img);
@@ -244,6 +285,11 @@ namespace Cylevo.Tests
         {
             CImage flat = Image(20, 20, Enumerable.Repeat(100, 400).ToArray());
             Assert.All(Conv.Mat(ref flat, 3).img, v => Assert.Equal(100, v));
+            // A width of 0 leaves the image as it is.
+            CImage dots = Image(5, 4, 0, 7, 0, 300, 9);
+            Assert.Equal(dots.img, Conv.Mat(ref dots, 0).img);
+            double[] line = { 1, 2, 3, 4, 5, 6 };
+            Assert.Equal(line, Conv.Mat(ref line, 3, 2, 0));
 
             double[] point = new double[21 * 21];
             point[10 + 10 * 21] = 10000;
@@ -278,14 +324,17 @@ namespace Cylevo.Tests
             for (int op = 0; op <= 3; op++)
             {
                 CImage disc = Disc(15, 15, 5);
-                CImage iris = CIrisFilter.Do(ref disc, op, 1, 8);
+                CImage iris = CIrisFilter.Do(ref disc, op, 1, 7);
                 Assert.True(iris.GetSignal(15, 15) > 20000, "operator " + op);
                 Assert.Equal(iris.img.Max(), iris.GetSignal(15, 15));
                 Assert.True(iris.GetSignal(15, 15) > 3 * iris.GetSignal(15, 3), "operator " + op);
+                // The disc is symmetric, and so is the answer at its four diagonal neighbours.
+                Assert.Equal(new int[] { iris.GetSignal(12, 12), iris.GetSignal(12, 12), iris.GetSignal(12, 12) },
+                    new int[] { iris.GetSignal(18, 12), iris.GetSignal(12, 18), iris.GetSignal(18, 18) });
             }
 
             CImage edge = Disc(2, 15, 6);
-            CImage atEdge = CIrisFilter.Do(ref edge, 0, 1, 8);
+            CImage atEdge = CIrisFilter.Do(ref edge, 0, 1, 7);
             Assert.True(atEdge.GetSignal(0, 15) > 5000);
         }
 
@@ -342,6 +391,10 @@ namespace Cylevo.Tests
             Assert.Equal(0, up.vecx);
             Assert.True(up.vecy > 0);
             Assert.Equal(Math.PI / 2, up.angle, 9);
+
+            // An image with no pixels has its centre at the origin and the lowest score.
+            CEllipse.CEllipseParam none = CEllipse.Calc_ellipse(new CImage(10, 10));
+            Assert.Equal(new[] { 0, 0, 0.0001 }, new[] { none.cx, none.cy, none.resemble });
         }
 
         [Fact]

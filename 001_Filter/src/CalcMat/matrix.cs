@@ -282,8 +282,10 @@ public class Matrix
 		for(k=1; k<=minindex; k++) {		//掃出し計算
 			tmp1 = 0;
 			nowrow=k;
-			for(i=k; i<=m.row;i++) {	//ピボットの選出
-				if(Math.Abs(tmp1) < Math.Abs(m.Element[i-1 , k-1])) {
+			// Rows above k whose own column found no pivot are still free and are searched too,
+			// so a dependent upper row is eliminated.
+			for(i=1; i<=m.row;i++) {	//ピボットの選出
+				if((i >= k || m.Element[i-1 , i-1] == 0) & Math.Abs(tmp1) < Math.Abs(m.Element[i-1 , k-1])) {
 					nowrow=i;
 					tmp1 = m.Element[i-1 , k-1];
 				}

@@ -383,7 +383,8 @@ namespace Filter
         private static void IrisFilter(ref ushort[] us_img, double[] hori, double[] vert, int X, int Y, int R_min, int R_max, int N)
         {
             int i, j, l, m;
-            int NRAD = R_max - R_min;
+            // One sample for each radius from R_min to R_max.
+            int NRAD = R_max - R_min + 1;
             int xx, xi, yi;
             double xd, yd, xf, yf, HA, SS, DD, DL, DX, DY, lTH;
             double[] s_arrayL = new double[1000];
@@ -434,11 +435,11 @@ namespace Filter
 
                             // These are bilinear weights from the fractional parts; the four
                             // weights sum to 1.
-                            DX = (1 - xf) * (1 - yf) * hori[(yi) * X + (xi)] + xf * (1 - yf) * hori[(yi + 1) * X + (xi)] +
-                                 xf * yf * hori[(yi + 1) * X + (xi + 1)] + (1 - xf) * yf * hori[(yi) * X + (xi + 1)];
+                            DX = (1 - xf) * (1 - yf) * hori[(yi) * X + (xi)] + xf * (1 - yf) * hori[(yi) * X + (xi + 1)] +
+                                 xf * yf * hori[(yi + 1) * X + (xi + 1)] + (1 - xf) * yf * hori[(yi + 1) * X + (xi)];
 
-                            DY = (1 - xf) * (1 - yf) * vert[(yi) * X + (xi)] + xf * (1 - yf) * vert[(yi + 1) * X + (xi)] +
-                                xf * yf * vert[(yi + 1) * X + (xi + 1)] + (1 - xf) * yf * vert[(yi) * X + (xi + 1)];
+                            DY = (1 - xf) * (1 - yf) * vert[(yi) * X + (xi)] + xf * (1 - yf) * vert[(yi) * X + (xi + 1)] +
+                                xf * yf * vert[(yi + 1) * X + (xi + 1)] + (1 - xf) * yf * vert[(yi + 1) * X + (xi)];
 
                             //微分値の大きさ
                             DL = LEN(DX, DY);

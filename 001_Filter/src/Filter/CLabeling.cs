@@ -109,6 +109,9 @@ namespace Filter
                     }
                 }
             }
+            // Offsets of the pixel to the right and the three pixels below. With the four
+            // neighbours scanned above they cover every 8-connected pair of pixels.
+            int[] next = { 1, sizeX - 1, sizeX, sizeX + 1 };
             while (true)
             {
                 stop = 0;	// ループストップの指標
@@ -117,17 +120,18 @@ namespace Filter
                     for (x = 1; x < sizeX - 1; x++)
                     {
                         // Merges one pair of touching labels per outer pass by looking at the
-                        // pixel below; the loop repeats until no pixel differs from the one under
-                        // it.
-                        if (p[x + y * sizeX] != 0 && p[x + (y + 1) * sizeX] > 0 && p[x + y * sizeX] != p[x + (y + 1) * sizeX])
-                        {
-                            tmp1 = p[x + y * sizeX];
-                            tmp2 = p[x + (y + 1) * sizeX];
-                            stop = 1;
-                            // Break leaves only the inner loop, so the scan goes on and the last
-                            // pair found in the image is the one merged.
-                            break;
-                        }
+                        // pixel to the right and those below; the loop repeats until no pixel
+                        // differs from any of them.
+                        foreach (int d in next)
+                            if (p[x + y * sizeX] != 0 && p[x + y * sizeX + d] > 0 && p[x + y * sizeX] != p[x + y * sizeX + d])
+                            {
+                                tmp1 = p[x + y * sizeX];
+                                tmp2 = p[x + y * sizeX + d];
+                                stop = 1;
+                                // Break leaves only the neighbour loop, so the scan goes on and the
+                                // last pair found in the image is the one merged.
+                                break;
+                            }
                     }
                 }
                 if (stop == 0) break;	// ひとつもヒットしなかったら終了

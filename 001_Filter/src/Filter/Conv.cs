@@ -30,19 +30,17 @@ namespace Filter
 
             if (apsize > bpsize)
             {
-                if (bpsize > 1)
+                if (bpsize > 0)
                 {
                     // The longer array is zero-padded to full length and used as the signal; the
                     // shorter one is the FIR kernel.
                     a.CopyTo(tmpFlat, 0);
                 }
-                // When bpsize is 1 the copy is skipped, so the signal is all zeros and so is the
-                // result.
                 c = Filter_Do(b, 1, tmpFlat);
             }
             else
             {
-                if (apsize > 1)
+                if (apsize > 0)
                 {
                     b.CopyTo(tmpFlat, 0);
                 }
@@ -125,7 +123,8 @@ namespace Filter
             for (int i = 0; i < gausF_tmpX1.Length; i++)
             {
                 gausF_tmpX1[i] = -sizeXover + i;
-                gausF_x[i] = Math.Exp(-gausF_tmpX1[i] * gausF_tmpX1[i] / (2 * sx * sx));
+                // The centre tap is 1 also for a width of 0, which then leaves the signal as is.
+                gausF_x[i] = (gausF_tmpX1[i] == 0) ? 1 : Math.Exp(-gausF_tmpX1[i] * gausF_tmpX1[i] / (2 * sx * sx));
                 tmpTotalX = tmpTotalX + gausF_x[i];
             }
             for (int i = 0; i < gausF_x.Length; i++)
@@ -143,7 +142,7 @@ namespace Filter
             for (int i = 0; i < gausF_tmpY1.Length; i++)
             {
                 gausF_tmpY1[i] = -sizeYover + i;
-                gausF_y[i] = Math.Exp(-gausF_tmpY1[i] * gausF_tmpY1[i] / (2 * sy * sy));
+                gausF_y[i] = (gausF_tmpY1[i] == 0) ? 1 : Math.Exp(-gausF_tmpY1[i] * gausF_tmpY1[i] / (2 * sy * sy));
                 tmpTotalY = tmpTotalY + gausF_y[i];
             }
             for (int i = 0; i < gausF_y.Length; i++)
@@ -259,7 +258,8 @@ namespace Filter
             for (int i = 0; i < gausF_tmpX1.Length; i++)
             {
                 gausF_tmpX1[i] = -sizeXover + i;
-                gausF_x[i] = Math.Exp(-gausF_tmpX1[i] * gausF_tmpX1[i] / (2 * sx * sx));
+                // The centre tap is 1 also for a width of 0, which then leaves the signal as is.
+                gausF_x[i] = (gausF_tmpX1[i] == 0) ? 1 : Math.Exp(-gausF_tmpX1[i] * gausF_tmpX1[i] / (2 * sx * sx));
                 tmpTotalX = tmpTotalX + gausF_x[i];
             }
             for (int i = 0; i < gausF_x.Length; i++)
@@ -276,7 +276,7 @@ namespace Filter
             for (int i = 0; i < gausF_tmpY1.Length; i++)
             {
                 gausF_tmpY1[i] = -sizeYover + i;
-                gausF_y[i] = Math.Exp(-gausF_tmpY1[i] * gausF_tmpY1[i] / (2 * sy * sy));
+                gausF_y[i] = (gausF_tmpY1[i] == 0) ? 1 : Math.Exp(-gausF_tmpY1[i] * gausF_tmpY1[i] / (2 * sy * sy));
                 tmpTotalY = tmpTotalY + gausF_y[i];
             }
             for (int i = 0; i < gausF_y.Length; i++)

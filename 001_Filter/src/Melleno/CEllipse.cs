@@ -59,9 +59,9 @@ namespace Melleno
                 }
             }
 
-            // 重心
-            x1 = bufsum2 / a;
-            y1 = bufsum / a;
+            // 重心（画素が無い場合は原点、二次モーメントは0）
+            x1 = bufsum2 / Math.Max(a, 1);
+            y1 = bufsum / Math.Max(a, 1);
 
             // 二次モーメント
             double integral_xx = 0;
@@ -87,9 +87,9 @@ namespace Melleno
             }
 
             // 積分を面積で割る
-            integral_xx /= area;
-            integral_yy /= area;
-            integral_xy /= area;
+            integral_xx /= Math.Max(area, 1);
+            integral_yy /= Math.Max(area, 1);
+            integral_xy /= Math.Max(area, 1);
 
 			// ゼロ例外を回避
 			if (integral_xx == 0)
@@ -252,10 +252,11 @@ namespace Melleno
             elp.vecy = vecs[1];
             elp.maxhead = maxhead;
             elp.maxtail = maxtail;
-            // A perfect match gives 1. The score is floored at 0.0001.
+            // A perfect match gives 1. The score is floored at 0.0001, and so is that of an image
+            // with no pixels, whose score is 0 / 0.
             elp.resemble = 1.0 - vote / 2.0 / a;
 
-            if (elp.resemble <= 0)
+            if (elp.resemble <= 0 || double.IsNaN(elp.resemble))
                 elp.resemble = 0.0001;
 
             // 回転角

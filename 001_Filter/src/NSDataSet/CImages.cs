@@ -21,8 +21,9 @@ namespace NSDataSet
                 {
                     counter = 0;
                 }
+                // Read inside the lock, so two callers never get the same number.
+                return counter;
             }
-            return counter;
         }
     }
     /// <summary>
@@ -390,17 +391,24 @@ namespace NSDataSet
             System.IO.FileStream wfs = new System.IO.FileStream(fname, System.IO.FileMode.Create);
             System.IO.BinaryWriter bw = new System.IO.BinaryWriter(wfs);
 
-            for (y = 0; y < Y; y++)
+            try
             {
-                for (x = 0; x < X; x++)
+                for (y = 0; y < Y; y++)
                 {
-                    // Writes rows top to bottom with no header, each pixel as 2 little-endian
-                    // bytes from BinaryWriter.
-                    bw.Write(img[x + y * X]);
+                    for (x = 0; x < X; x++)
+                    {
+                        // Writes rows top to bottom with no header, each pixel as 2 little-endian
+                        // bytes from BinaryWriter.
+                        bw.Write(img[x + y * X]);
+                    }
                 }
             }
-            bw.Close();
-            wfs.Close();
+            finally
+            {
+                // Closed also when a write fails, so the file is not left open.
+                bw.Close();
+                wfs.Close();
+            }
         }
 
 		/// <summary>
@@ -426,8 +434,8 @@ namespace NSDataSet
 
                 case 2949120:
 					// 1920x768 
-                    head1 = 768;
-                    head2 = 1920;
+                    head1 = 1920;
+                    head2 = 768;
                     break;
                 case 3080000:
 					// 1400x1100(1540x1210) 
@@ -531,15 +539,21 @@ namespace NSDataSet
 
             System.IO.FileStream fs = new System.IO.FileStream(fname, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
-            fs.Seek(0, System.IO.SeekOrigin.Begin);
-            for (index = 0; index < X * Y; index++)
+            try
             {
-                // Throws if the file holds fewer than X * Y 16-bit values.
-                img[index] = br.ReadUInt16();
+                fs.Seek(0, System.IO.SeekOrigin.Begin);
+                for (index = 0; index < X * Y; index++)
+                {
+                    // Throws if the file holds fewer than X * Y 16-bit values; the file is closed
+                    // all the same.
+                    img[index] = br.ReadUInt16();
+                }
             }
-
-            br.Close();
-            fs.Close();
+            finally
+            {
+                br.Close();
+                fs.Close();
+            }
         }
     }
 }

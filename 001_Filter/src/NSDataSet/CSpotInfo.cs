@@ -118,13 +118,14 @@ namespace NSDataSet
                 this.theta = spi.theta;
                 this.resemble = spi.resemble;
                 this.chain = spi.chain;
-                // Throws when the file holds no image; the catch below swallows it, leaving the
-                // fields copied so far and hae unchanged.
-                this.hae = spi.hae.Copy();
+                // A record saved without an image reads back without one.
+                this.hae = (spi.hae != null) ? spi.hae.Copy() : null;
                 this.Comment = spi.Comment;
             }
             catch (Exception e)
             {
+                // A missing or unreadable file is passed on to the caller.
+                throw;
             }
             finally
             {
@@ -141,7 +142,7 @@ namespace NSDataSet
         public void Load()
         {
             // Only acts when a swap file exists; the file is deleted even if the image is already
-            // in memory.
+            // in memory. When the import fails it throws, and the file and its path are kept.
             if (this.FilePath != null)
             {
                 if (this.hae == null)
@@ -149,8 +150,6 @@ namespace NSDataSet
                     this.Import(FilePath);
                 }
 
-                // The file is deleted whether or not Import succeeded, so a failed read loses the
-                // saved image.
                 File.Delete(this.FilePath);
                 this.FilePath = null;
             }
@@ -183,9 +182,13 @@ namespace NSDataSet
             if (this.hae != null)
                 hako.hae = this.hae.Copy();
 
-            // The copy shares the same swap file path, so Load or SaveClear on either object
-            // deletes the file the other still points to.
-            hako.FilePath = this.FilePath;
+            // The copy gets its own swap file, so Load or SaveClear on one object leaves the
+            // other's file in place.
+            if (this.FilePath != null)
+            {
+                hako.FilePath = NSDataSet.CImage.TickTimeCounter() + ".csv";
+                File.Copy(this.FilePath, hako.FilePath);
+            }
 
             hako.Comment = this.Comment;
 
