@@ -65,6 +65,13 @@ namespace Cylevo.Tests
             List<string> boxes = Scene.CloseWindows(() => ok = CInitFilePram.SetInitFileName(ini));
             Assert.False(ok);
             Assert.Contains(Path.GetFileName(ini), Assert.Single(boxes));
+
+            // A file that is there but cannot be opened.
+            ok = true;
+            using (new FileStream(ini, FileMode.Open, FileAccess.Read, FileShare.None))
+                boxes = Scene.CloseWindows(() => ok = CInitFilePram.SetInitFileName(ini));
+            Assert.False(ok);
+            Assert.Single(boxes);
         }
 
         [Fact]
@@ -138,6 +145,13 @@ namespace Cylevo.Tests
             Assert.Equal(2, spots.Length);
             Assert.Contains(spots, s => Math.Abs(s.x - 140) < 2 && Math.Abs(s.y - 120) < 2);
             Assert.Contains(spots, s => Math.Abs(s.x - 158) < 2 && Math.Abs(s.y - 128) < 2);
+
+            // A streak of two flies' area that no template fits stays one spot.
+            CImage streak = Scene.Background();
+            for (int y = 100; y < 104; y++)
+                for (int x = 120; x < 180; x++)
+                    streak.SetSignal(100, x, y);
+            Assert.Single(Drosophila.Detection(streak, Containers(), new[] { 0, 2, 0 }, 0.05));
         }
 
         [Fact]
@@ -155,18 +169,16 @@ namespace Cylevo.Tests
             Assert.Contains(spots, s => Math.Abs(s.x - 140) < 2 && Math.Abs(s.y - 120) < 2);
         }
 
-        [Fact]
-        public void Split_DivideBinalizedImageGroupsMoreBasinsThanFlies()
+        /// <summary>Divides 80 x 60 px of dark spots of the given radius, each a basin, into two groups.</summary>
+        private static CImage DivideSpots(double[][] spots, double radius)
         {
-            // Two flies, each shaded with two dark spots: four basins make two groups.
             CImage nega = new CImage(80, 60);
             CImage bin = new CImage(80, 60);
-            double[][] spots = { new double[] { 20, 30 }, new double[] { 31, 30 }, new double[] { 45, 30 }, new double[] { 56, 30 } };
             for (int y = 0; y < 60; y++)
                 for (int x = 0; x < 80; x++)
                 {
                     double d = spots.Min(p => Math.Sqrt((x - p[0]) * (x - p[0]) + (y - p[1]) * (y - p[1])));
-                    if (d < 8)
+                    if (d < radius)
                     {
                         nega.SetSignal((int)(200 - 10 * d), x, y);
                         bin.SetSignal(1, x, y);
@@ -175,11 +187,25 @@ namespace Cylevo.Tests
 
             CImage lbl = null;
             Assert.Empty(Scene.CloseWindows(() => lbl = CLabelPiece.DivideBinalizedImage(nega, bin, 2, 10)));
+            return lbl;
+        }
+
+        [Fact]
+        public void Split_DivideBinalizedImageGroupsMoreBasinsThanFlies()
+        {
+            // Two flies, each shaded with two dark spots: four basins make two groups.
+            CImage lbl = DivideSpots(new[] { new double[] { 20, 30 }, new double[] { 31, 30 }, new double[] { 45, 30 }, new double[] { 56, 30 } }, 8);
 
             Assert.Equal(2, lbl.extra_data);
             Assert.Equal(lbl.GetSignal(20, 30), lbl.GetSignal(31, 30));
             Assert.Equal(lbl.GetSignal(45, 30), lbl.GetSignal(56, 30));
             Assert.NotEqual(lbl.GetSignal(20, 30), lbl.GetSignal(56, 30));
+
+            // A lone basin apart from the blob, which no seed's group can spread to, still joins a group.
+            double[][] spots = { new double[] { 6, 30 }, new double[] { 35, 30 }, new double[] { 46, 30 }, new double[] { 57, 30 }, new double[] { 68, 30 } };
+            lbl = DivideSpots(spots, 6);
+            Assert.Equal(2, lbl.extra_data);
+            Assert.All(spots, p => Assert.InRange(lbl.GetSignal((int)p[0], (int)p[1]), 1, 2));
         }
 
         [Fact]
@@ -202,6 +228,13 @@ namespace Cylevo.Tests
                 Assert.NotEqual(lbl.GetSignal(33, 60), lbl.GetSignal(63, 71));
                 Assert.NotEqual(0, lbl.GetSignal(33, 60) * lbl.GetSignal(63, 71));
             }
+
+            // A streak that no template fits stays one label.
+            CImage streak = new CImage(100, 100);
+            for (int y = 50; y < 54; y++)
+                for (int x = 20; x < 80; x++)
+                    streak.SetSignal(1, x, y);
+            Assert.Equal(1, Drosophila.MakeLabelImageDividedEachDrosophilaOld(streak.Copy(), streak, 1, 2).extra_data);
         }
 
         [Fact]

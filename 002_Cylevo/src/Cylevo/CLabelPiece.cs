@@ -453,14 +453,14 @@ namespace Cylevo
             {
                 double min = double.MaxValue;
                 int min_ind = int.MaxValue;
-                // The scan starts at 1, so piece 0 never becomes a group's nearest seed here and
-                // only gets a group in the fallback loop below. If every other piece is already
-                // taken, min_ind stays int.MaxValue and indexing with it throws.
-                for (i = 1; i < lp.Length; i++)
+                // Every piece may become a group's nearest seed. The first free piece is taken and
+                // then any nearer one; a NaN distance counts as the farthest, so min_ind always
+                // names a piece.
+                for (i = 0; i < lp.Length; i++)
                 {
                     if (EndCheckList[i] == false)
                     {
-                        if (min > lp[i].EachGroupMahalanobis[k[j]])
+                        if (min_ind == int.MaxValue || double.IsNaN(min) || min > lp[i].EachGroupMahalanobis[k[j]])
                         {
                             min = lp[i].EachGroupMahalanobis[k[j]];
                             min_ind = i;
@@ -481,7 +481,8 @@ namespace Cylevo
                 if (EndCheckList[i] == false)
                 {
                     int ind = lp[i].JoinGroup;
-                    double min = lp[i].EachGroupMahalanobis[lp[i].JoinGroup];
+                    // A piece that no seed reached has no group yet and takes the nearest one.
+                    double min = (ind != -1) ? lp[i].EachGroupMahalanobis[ind] : double.MaxValue;
                     for (j = 0; j < GroupNum; j++)
                     {
                         if (min > lp[i].EachGroupMahalanobis[j])

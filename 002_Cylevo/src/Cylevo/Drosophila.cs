@@ -1091,6 +1091,12 @@ namespace Cylevo
 					int[] optimumexclusive=SerachOptimizedExclusion(templates,haelbl,minnumber[i],SearchOrder);
 					CImage[] exclude=Drosophila.ExcludeTemp(templates,optimumexclusive,haelbl,SearchOrder);
 					int label_num=exclude.Length;
+					// When no template fits, the whole component is the one seed.
+					if(label_num<1)
+					{
+						exclude=new CImage[]{haelbl};
+						label_num=1;
+					}
 					double[] cx=new double[exclude.Length];
 					double[] cy=new double[exclude.Length];
 					for(int k=0;k<exclude.Length;k++)
@@ -1448,6 +1454,13 @@ namespace Cylevo
 						int[] optimumexclusive=SerachOptimizedExclusion(Drosophila.tms,haelbl,minnumber[i],SearchOrder);
 						CImage[] exclude=Drosophila.ExcludeTemp(Drosophila.tms,optimumexclusive,haelbl,SearchOrder);
 						label_num=exclude.Length;
+						// When no template fits, the whole component is the one seed, as when the
+						// divider below finds nothing.
+						if(label_num<1)
+						{
+							exclude=new CImage[]{haelbl};
+							label_num=1;
+						}
 						cx=new double[exclude.Length];
 						cy=new double[exclude.Length];
 						for(int k=0;k<exclude.Length;k++)
@@ -1881,8 +1894,10 @@ namespace Cylevo
 
 			int score=0;
 			int[] max_t_n=new int[n];
+			// Template 0 stands until a sequence scores; when none does, it fits nowhere either,
+			// and no placement is returned.
 			for(int i=0;i<max_t_n.Length;i++)
-				max_t_n[i]=int.MaxValue;
+				max_t_n[i]=0;
 			
 			int[] t_n=new int[n];
 			int[] scoretmp=new int[n];

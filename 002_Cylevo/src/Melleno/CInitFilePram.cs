@@ -154,8 +154,8 @@ namespace Melleno
                 b = false;
                 string Top = Path.GetFileName(fname) + "にエラーが見つかりました";
                 // If the error happens before any '=' line has been read, buff is still null and
-                // this line throws.
-                string ErrorM = "キー:" + buff[0].Trim() + "が異常値をもっています";
+                // no key is named.
+                string ErrorM = "キー:" + (buff != null ? buff[0].Trim() : "") + "が異常値をもっています";
                 MessageBox.Show(ErrorM, Top);
 
 

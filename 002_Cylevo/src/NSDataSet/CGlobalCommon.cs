@@ -58,8 +58,8 @@ namespace NSDataSet
             }
             else if ((ext == ".jpg") | (ext == ".bmp"))
             {
-                // GetPixel is called three times per pixel. The Bitmap is not disposed here, so
-                // the file stays open until it is finalized.
+                // GetPixel is called three times per pixel. The Bitmap is disposed once read, so
+                // the file is not held open.
                 Bitmap BitMap = new Bitmap(fname);
 
                 retImg.img = new ushort[BitMap.Width * BitMap.Height];
@@ -75,6 +75,7 @@ namespace NSDataSet
 
                 retImg.X = BitMap.Width;
                 retImg.Y = BitMap.Height;
+                BitMap.Dispose();
 
             }
             return retImg;
