@@ -7,7 +7,7 @@ namespace Filter
 		//最大閾値の計算:Otsu's method
 		public static int OtsuThreshold(NSDataSet.CImage img)
 		{
-			int max_gray = 65535;
+			int max_gray = MAX_GRAY;
 			double[] buf = new double[max_gray + 1];
             //予め全要素は0
 			//ヒストグラムの取得

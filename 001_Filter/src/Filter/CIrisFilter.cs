@@ -141,16 +141,15 @@ namespace Filter
 
             double[,] opeH, opeV;
             double han;
-            int x, y, i, j, OpFlag;
+            int x, y, i, j;
             y = x = 0;
 
             opeH = new double[3, 3];
             opeV = new double[3, 3];
 
-            OpFlag = OperatorFlag;
             // Any flag other than 0, 1 or 2 leaves both kernels as zeros. Flag 3 takes its own
             // branch below.
-            switch (OpFlag)
+            switch (OperatorFlag)
             {
                 case 0:
                     opeH = SobelH;
@@ -201,13 +200,13 @@ namespace Filter
                             // With han = sqrt(2), this rotates the diagonal responses by 45
                             // degrees onto the horizontal and vertical axes: (s_x + s_y)/sqrt(2)
                             // and (-s_x + s_y)/sqrt(2).
-                            hori[x * X + y] = 1.0 / han * (double)s_x + 1.0 / han * (double)s_y;
-                            vert[x * X + y] = -1.0 / han * (double)s_x + 1.0 / han * (double)s_y;
+                            hori[x * X + y] = 1.0 / han * s_x + 1.0 / han * s_y;
+                            vert[x * X + y] = -1.0 / han * s_x + 1.0 / han * s_y;
                         }
                         else
                         {
-                            hori[x * X + y] = (double)s_x;
-                            vert[x * X + y] = (double)s_y;
+                            hori[x * X + y] = s_x;
+                            vert[x * X + y] = s_y;
                         }
                     }
                 }
@@ -287,15 +286,14 @@ namespace Filter
             dbl_vert = new double[X * Y];
 
             Operator(ref us_img, X, Y, dbl_hori, dbl_vert, 3);
-            // After this loop minX holds the largest value and maxX holds the smallest.
             minX = maxX = dbl_hori[0];
 
             for (int count = 0; count < X * Y; ++count)
             {
-                if (minX < dbl_hori[count])
-                    minX = dbl_hori[count];
-                if (maxX > dbl_hori[count])
+                if (maxX < dbl_hori[count])
                     maxX = dbl_hori[count];
+                if (minX > dbl_hori[count])
+                    minX = dbl_hori[count];
             }
 
             for (int count = 0; count < X * Y; ++count)
@@ -303,7 +301,7 @@ namespace Filter
                 s_xhensa = dbl_hori[count];
                 // Maps the smallest value to 0 and the largest to 65535. Example: range -100..300
                 // and value 100 give floor(200 * 65535 / 400) = 32767.
-                output_img[count] = (ushort)(Math.Floor((s_xhensa - maxX) * 65535 / (minX - maxX)));
+                output_img[count] = (ushort)(Math.Floor((s_xhensa - minX) * 65535 / (maxX - minX)));
             }
             
             Output_Cimage.img = output_img;
@@ -341,15 +339,14 @@ namespace Filter
             dbl_vert = new double[X * Y];
 
             Operator(ref us_img, X, Y, dbl_hori, dbl_vert, 3);
-            // As in gradient_h, minY ends as the largest value and maxY as the smallest.
             minY = maxY = dbl_vert[0];
 
             for (int count = 0; count < X * Y; ++count)
             {
-                if (minY < dbl_vert[count])
-                    minY = dbl_vert[count];
-                if (maxY > dbl_vert[count])
+                if (maxY < dbl_vert[count])
                     maxY = dbl_vert[count];
+                if (minY > dbl_vert[count])
+                    minY = dbl_vert[count];
             }
 
             for (int count = 0; count < X * Y; ++count)
@@ -357,7 +354,7 @@ namespace Filter
                 s_xhensa = dbl_vert[count];
                 // Linear stretch of the vertical gradient onto 0..65535, with the smallest value
                 // mapped to 0.
-                output_img[count] = (ushort)(Math.Floor((s_xhensa - maxY) * 65535 / (minY - maxY)));
+                output_img[count] = (ushort)(Math.Floor((s_xhensa - minY) * 65535 / (maxY - minY)));
             }
 
             Output_Cimage.img = output_img;
@@ -389,10 +386,10 @@ namespace Filter
             double xd, yd, xf, yf, HA, SS, DD, DL, DX, DY, lTH;
             double[] s_arrayL = new double[1000];
             double Th;
-            double[] us_img2 = new double[X * Y];
+            double[] coin = new double[X * Y];
 
             for (i = 0; i < X * Y; i++)
-                us_img2[i] = 0;
+                coin[i] = 0;
 
             for (j = 0; j < Y; j++)
             {
@@ -460,7 +457,7 @@ namespace Filter
 
                         for (l = 0; l < NRAD; l++)
                         {
-                            s_arrayL[l] = s_arrayL[l] / ((double)l + 1.0);
+                            s_arrayL[l] = s_arrayL[l] / (l + 1.0);
                         }
 
                         // Means are never below -1, so -1 is a safe start. The maximum picks the
@@ -471,18 +468,18 @@ namespace Filter
                             if (s_arrayL[l] > lTH)
                                 lTH = s_arrayL[l];
                         }
-                        us_img2[(j) * X + (i)] += lTH;
+                        coin[(j) * X + (i)] += lTH;
                     }
 
                     // Averaging over the N directions keeps the value in -1..1. Negative results
                     // are clipped to 0 next.
-                    us_img2[(j) * X + (i)] /= N;
+                    coin[(j) * X + (i)] /= N;
 
-                    if (us_img2[(j) * X + (i)] < 0)
-                        us_img2[(j) * X + (i)] = 0;
+                    if (coin[(j) * X + (i)] < 0)
+                        coin[(j) * X + (i)] = 0;
                 }
             }
-            Copycoin(ref us_img, X, Y, ref us_img2);
+            Copycoin(ref us_img, X, Y, ref coin);
         }
 
         /// <summary>

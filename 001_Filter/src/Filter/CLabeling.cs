@@ -70,7 +70,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
             int[] a = new int[4];
             int tmp1 = 0, tmp2 = 0, max = 0, stop, label = 0, labelCount = 0, count = 0;
@@ -204,12 +204,10 @@ namespace Filter
         /// <returns>再ラベリング処理結果格納済み画像</returns>
         public static NSDataSet.CImage DoRelabel(ref NSDataSet.CImage InputCImage)
         {
-            int label = 0;
-
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
             int roop = 1;
@@ -243,12 +241,10 @@ namespace Filter
             // all-background image.
             roop--;
 
-            label = roop;
-
             tempCimg.img = tmpCombinedPixelValue;
             tempCimg.X = sizeX;
             tempCimg.Y = sizeY;
-            tempCimg.Comment = label.ToString();
+            tempCimg.Comment = roop.ToString();
             tempCimg.extra_data = roop;
             return tempCimg;
         }

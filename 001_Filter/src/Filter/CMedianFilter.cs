@@ -16,7 +16,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             // The one-pixel border is left at 0 in the result.
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 

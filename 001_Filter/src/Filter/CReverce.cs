@@ -20,7 +20,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
             for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)
@@ -40,7 +40,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
             for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)
@@ -59,7 +59,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
             for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)

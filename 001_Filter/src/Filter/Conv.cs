@@ -116,7 +116,7 @@ namespace Filter
 
             // X軸(行方向)に対するガウシアンフィルタの生成
             sizeXover = System.Convert.ToInt32(Math.Min(Math.Ceiling(3 * sx), sizeY));
-            double[] gausF_tmpX1 = new double[(int)(sizeXover) * 2 + 1];
+            double[] gausF_tmpX1 = new double[sizeXover * 2 + 1];
             double[] gausF_x = new double[gausF_tmpX1.Length];
 
             double tmpTotalX = 0;
@@ -135,7 +135,7 @@ namespace Filter
 
             // Y軸(列方向)に対するガウシアンフィルタの生成
             sizeYover = System.Convert.ToInt32(Math.Min(Math.Ceiling(3 * sy), sizeX));
-            double[] gausF_tmpY1 = new double[(int)(sizeYover) * 2 + 1];
+            double[] gausF_tmpY1 = new double[sizeYover * 2 + 1];
             double[] gausF_y = new double[gausF_tmpY1.Length];
 
             double tmpTotalY = 0;
@@ -171,12 +171,10 @@ namespace Filter
                     {
                         // Left padding mirrors the first radius samples; the radius must not
                         // exceed the column length or this index goes negative.
-                        double temp_1 = ArrayCol[sizeXover - 1 - i];
+                        ArrayTmp[i] = ArrayCol[sizeXover - 1 - i];
                         // Right padding reads the column's last samples in reverse order from its
                         // end.
-                        double temp_2 = ArrayCol[sizeY - 1 - i];
-                        ArrayTmp[i] = temp_1;
-                        ArrayTmp[ArrayTmp.Length - 1 - sizeXover + 1 + i] = temp_2;
+                        ArrayTmp[ArrayTmp.Length - 1 - sizeXover + 1 + i] = ArrayCol[sizeY - 1 - i];
                     }
 
                     // 畳み込みをガウシアンフィルタのデータ配列で行い、配列tmpへ格納する
@@ -184,7 +182,7 @@ namespace Filter
 
                     // 配列tmpから元画像の大きさの値を取りだし、matInputへ格納する	
                     for (int y = 0; y < Y; y++)
-                        matInput[x + y * X] = Convert.ToDouble(tmpFlat1[y + 2 * sizeXover]);
+                        matInput[x + y * X] = tmpFlat1[y + 2 * sizeXover];
                 }
 
                 // X軸方向に掛ける
@@ -208,10 +206,8 @@ namespace Filter
                         for (int i = 0; i < sizeYover; i++)
                         {
                             // Mirror-pads the row ends the same way as the columns.
-                            double temp_1 = ArrayRow[sizeYover - 1 - i];
-                            double temp_2 = ArrayRow[sizeX - 1 - i];
-                            ArrayTmp[i] = temp_1;
-                            ArrayTmp[ArrayTmp.Length - 1 - sizeYover + 1 + i] = temp_2;
+                            ArrayTmp[i] = ArrayRow[sizeYover - 1 - i];
+                            ArrayTmp[ArrayTmp.Length - 1 - sizeYover + 1 + i] = ArrayRow[sizeX - 1 - i];
                         }
 
                         //畳み込みをガウシアンフィルタのデータ配列で行い、配列tmpへ格納する
@@ -219,7 +215,7 @@ namespace Filter
 
                         //配列tmpから元画像の大きさの値を取りだし、imngoutへ格納する	
                         for (int x = 0; x < X; x++)
-                            matInput[x + y * X] = Convert.ToDouble(tmpFlat2[x + 2 * sizeYover]);
+                            matInput[x + y * X] = tmpFlat2[x + 2 * sizeYover];
                     }
                 }
             }
@@ -251,7 +247,7 @@ namespace Filter
 
             // X軸(行方向)に対するガウシアンフィルタの生成
             sizeXover = System.Convert.ToInt32(Math.Min(Math.Ceiling(3 * sx), sizeY));
-            double[] gausF_tmpX1 = new double[(int)(sizeXover) * 2 + 1];
+            double[] gausF_tmpX1 = new double[sizeXover * 2 + 1];
             double[] gausF_x = new double[gausF_tmpX1.Length];
 
             double tmpTotalX = 0;
@@ -269,7 +265,7 @@ namespace Filter
 
             // Y軸(列方向)に対するガウシアンフィルタの生成
             sizeYover = System.Convert.ToInt32(Math.Min(Math.Ceiling(3 * sy), sizeX));
-            double[] gausF_tmpY1 = new double[(int)(sizeYover) * 2 + 1];
+            double[] gausF_tmpY1 = new double[sizeYover * 2 + 1];
             double[] gausF_y = new double[gausF_tmpY1.Length];
 
             double tmpTotalY = 0;
@@ -301,10 +297,8 @@ namespace Filter
                     // 配列colの端をコピーし配列tmpに格納する			
                     for (int i = 0; i < sizeXover; i++)
                     {
-                        double temp_1 = ArrayCol[sizeXover - 1 - i];
-                        double temp_2 = ArrayCol[sizeY - 1 - i];
-                        ArrayTmp[i] = temp_1;
-                        ArrayTmp[ArrayTmp.Length - 1 - sizeXover + 1 + i] = temp_2;
+                        ArrayTmp[i] = ArrayCol[sizeXover - 1 - i];
+                        ArrayTmp[ArrayTmp.Length - 1 - sizeXover + 1 + i] = ArrayCol[sizeY - 1 - i];
                     }
 
                     // 畳み込みをガウシアンフィルタのデータ配列で行い、配列tmpへ格納する
@@ -335,10 +329,8 @@ namespace Filter
                         //配列rowの端をコピーし配列tmpに格納する
                         for (int i = 0; i < sizeYover; i++)
                         {
-                            double temp_1 = ArrayRow[sizeYover - 1 - i];
-                            double temp_2 = ArrayRow[sizeX - 1 - i];
-                            ArrayTmp[i] = temp_1;
-                            ArrayTmp[ArrayTmp.Length - 1 - sizeYover + 1 + i] = temp_2;
+                            ArrayTmp[i] = ArrayRow[sizeYover - 1 - i];
+                            ArrayTmp[ArrayTmp.Length - 1 - sizeYover + 1 + i] = ArrayRow[sizeX - 1 - i];
                         }
 
                         //畳み込みをガウシアンフィルタのデータ配列で行い、配列tmpへ格納する
@@ -369,7 +361,7 @@ namespace Filter
                 tmp[i] = 0;
                 for (int j = 0; j < i + 1; j++)
                 {
-                    if ((int)(a.Length) > j)
+                    if (a.Length > j)
                     {
                         tmp[i] = tmp[i] + b[j] * x[i - j] - a[j] * tmp[i - j];
                     }
@@ -401,7 +393,7 @@ namespace Filter
                 // The integer argument only picks this overload; its value is never read.
                 for (int j = 0; j <= i; j++)
                 {
-                    if ((int)(b.Length) > j)
+                    if (b.Length > j)
                     {
                         tmp[i] = tmp[i] + b[j] * x[i - j];
                     }

@@ -18,7 +18,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             // The border rows and columns are never visited, so they stay 0 in the result whatever
             // the input holds.
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
@@ -61,7 +61,7 @@ namespace Filter
             ushort[] CombinedPixelValue = InputCImage.img;
             int sizeX = InputCImage.X;
             int sizeY = InputCImage.Y;
-            NSDataSet.CImage tempCimg = new NSDataSet.CImage(); ;
+            NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             // As in erosion, the one-pixel border of the result is always 0.
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 

@@ -209,26 +209,26 @@ namespace Melleno
 
             double rrx, rry, f;
             int x, y;
-            for (x = 0; x < dat.Y; x++)
+            for (y = 0; y < dat.Y; y++)
             {
-                for (y = 0; y < dat.X; y++)
+                for (x = 0; x < dat.X; x++)
                 {
-                    rrx = y - x1;
-                    rry = x - y1;
+                    rrx = x - x1;
+                    rry = y - y1;
                     // Inverse quadratic form of [[xx, xy], [xy, yy]]; f <= 1 means inside the
                     // ellipse.
                     f = (integral_yy * rrx * rrx + integral_xx * rry * rry - 2.0 * integral_xy * rrx * rry) / det;
                     // An empty pixel inside the ellipse adds 1. A filled pixel outside adds 0.5.
                     if (f <= 1.0)
                     {
-                        if (dat.img[y + x * dat.X] == 0)
+                        if (dat.img[x + y * dat.X] == 0)
                         {
                             vote += 1.0;
                         }
                     }
                     else
                     {
-                        if (dat.img[y + x * dat.X] > 0)
+                        if (dat.img[x + y * dat.X] > 0)
                         {
                             vote += 0.5;
                         }

@@ -82,7 +82,6 @@ namespace NSDataSet
         public void Import(string fname)
         {
             FileStream fsr = null;
-            BinaryReader br = null;
 
             try
             {
@@ -122,15 +121,10 @@ namespace NSDataSet
                 this.hae = (spi.hae != null) ? spi.hae.Copy() : null;
                 this.Comment = spi.Comment;
             }
-            catch (Exception e)
-            {
-                // A missing or unreadable file is passed on to the caller.
-                throw;
-            }
             finally
             {
-                if (br != null)
-                    br.Close();
+                // A missing or unreadable file is passed on to the caller; the stream is closed
+                // either way.
                 if (fsr != null)
                     fsr.Close();
             }
