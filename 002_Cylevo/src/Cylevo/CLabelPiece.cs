@@ -71,8 +71,8 @@ namespace Cylevo
 
             CLabelPiece[] CD = new CLabelPiece[lblnum];
             double[] LabelCount = new double[lblnum];
-            double[] Covariance_Y = new double[lblnum];
-            double[] Covariance_X = new double[lblnum];
+            double[] Centroid_Y = new double[lblnum];
+            double[] Centroid_X = new double[lblnum];
 
             //center
             int i, j, num;
@@ -85,8 +85,8 @@ namespace Cylevo
                     {
                         num--;
                         LabelCount[num]++;
-                        Covariance_X[num] += j;
-                        Covariance_Y[num] += i;
+                        Centroid_X[num] += j;
+                        Centroid_Y[num] += i;
                     }
 
                 }
@@ -96,19 +96,18 @@ namespace Cylevo
             for (k = 0; k < lblnum; k++)
             {
 
-                // Despite the names, these arrays hold centroid sums and are divided here to give
-                // the mean x and y. A label with no pixels gives 0/0 = NaN.
-                Covariance_X[k] = Covariance_X[k] / LabelCount[k];
-                Covariance_Y[k] = Covariance_Y[k] / LabelCount[k];
+                // The sums are divided here to give the mean x and y. A label with no pixels gives
+                // 0/0 = NaN.
+                Centroid_X[k] = Centroid_X[k] / LabelCount[k];
+                Centroid_Y[k] = Centroid_Y[k] / LabelCount[k];
 
-                CD[k] = new CLabelPiece(GroupNum, Covariance_X[k], Covariance_Y[k], lblnum);
+                CD[k] = new CLabelPiece(GroupNum, Centroid_X[k], Centroid_Y[k], lblnum);
             }
 
             //attatched
             int[] around = new int[8];
             int me = 0;
             int l;
-            int locateChangedNum;
             for (i = 0; i < lbl.Y; i++)
             {
                 for (j = 0; j < lbl.X; j++)
@@ -128,11 +127,10 @@ namespace Cylevo
                     {
                         if (around[l] != 0 && me != 0)
                         {
-                            locateChangedNum = me - 1;
                             // Label values are 1-based in the image; me - 1 and around[l] - 1 turn
                             // them into 0-based piece indices. A piece is marked as touching
                             // itself because the 3x3 window includes pixels of its own label.
-                            CD[locateChangedNum].AttachiedLabelPiece[around[l] - 1] = true;
+                            CD[me - 1].AttachiedLabelPiece[around[l] - 1] = true;
                         }
 
                     }
@@ -174,11 +172,10 @@ namespace Cylevo
             }
           
             //乱数のグループ番号をGroup番号に
-            int ch,num1;
+            int ch;
             for (ch = 0; ch < GroupNum; ch++)
             {
-                num1 = GroupChoose[ch];
-                CD[num1].JoinGroup = ch;
+                CD[GroupChoose[ch]].JoinGroup = ch;
             }
 
             bool ended = false;
@@ -233,7 +230,7 @@ namespace Cylevo
         /// <returns></returns>
         public static CImage CheckLabelPiece(CImage lbl, int n, CLabelPiece[] lp, string comment)
         {
-            CImage mexflag = lbl.Copy();
+            CImage groupimg = lbl.Copy();
             int i;
             for (i = 0; i < lp.Length; i++)
             {
@@ -242,16 +239,16 @@ namespace Cylevo
                 // swap can hit a value that is still in use. The second loop then maps group g to
                 // label g + 1. Example: 5 pieces, group 0 → 7 → 1.
                 int b = lp[i].JoinGroup + lp.Length + 2;
-                mexflag.SwapSignal((ushort)a, (ushort)b);
+                groupimg.SwapSignal((ushort)a, (ushort)b);
             }
             for (i = 0; i < n; i++)
             {
                 int a = lp.Length + 2 + i;
                 int b = i + 1;
-                mexflag.SwapSignal((ushort)a, (ushort)b);
+                groupimg.SwapSignal((ushort)a, (ushort)b);
             }
-            mexflag.Comment = comment;
-            return mexflag;
+            groupimg.Comment = comment;
+            return groupimg;
         }
 
         /// <summary>
@@ -267,7 +264,7 @@ namespace Cylevo
         {
             //戻り値　：終了かどうか
             bool result = true;
-            int i, j, ge, numflag, makecount;
+            int i, j, ge, label, makecount;
 
             CImage tmp = lbl.Copy();
             CImage EllipseImg = new CImage(tmp.X, tmp.Y); //Ellipseを描画するイメージ
@@ -278,11 +275,11 @@ namespace Cylevo
                 for (i = 0; i < (tmp.X * tmp.Y); i++)
                 {
                     tmp.img[i] = 0;
-                    numflag = lbl.img[i];
-                    if (numflag != 0)
+                    label = lbl.img[i];
+                    if (label != 0)
                     {
-                        numflag--;
-                        if (ge == lp[numflag].JoinGroup)
+                        label--;
+                        if (ge == lp[label].JoinGroup)
                         {
                             tmp.img[i] = 1;
                         }
@@ -332,10 +329,10 @@ namespace Cylevo
                     int[] LabelCount = new int[lblnum];
                     for (i = 0; i < tmp.X * tmp.Y; i++)
                     {
-                        numflag = tmp.img[i];
-                        if (numflag > 0)
+                        label = tmp.img[i];
+                        if (label > 0)
                         {
-                            LabelCount[numflag - 1]++;
+                            LabelCount[label - 1]++;
                         }
                     }
                     int numcount = 0;
@@ -517,10 +514,10 @@ namespace Cylevo
                 return result;
             }
 
-            CImage mexflag = new CImage(result.X, result.Y);
+            CImage bestgroupimg = new CImage(result.X, result.Y);
 
             ///２：GroupListの初期化 / LabelPieceの初期化
-            double resx = 0; //マックス
+            double bestresemble = 0; //マックス
             CEllipse.CEllipseParam ep = CEllipse.Calc_ellipse(BinerizedImage);
             double len = ep.area / DestN;
             double Elen = ep.area / DestN; //細胞一個の相場
@@ -550,16 +547,16 @@ namespace Cylevo
                 }
 
                 //ぐうーぷの確認
-                CImage mexfrag = CLabelPiece.CheckLabelPiece(result, DestN, LabelPiece, "ぐうーぷ確認");
+                CImage groupimg = CLabelPiece.CheckLabelPiece(result, DestN, LabelPiece, "ぐうーぷ確認");
 
                 //楕円近さ
                 double mx = 1;
                 for (int mnt = 0; mnt < DestN; mnt++)
                 {
-                    CImage ellimg = new CImage(mexfrag.X, mexfrag.Y);
-                    for (int mx_c = 0; mx_c < mexfrag.X * mexfrag.Y; mx_c++)
+                    CImage ellimg = new CImage(groupimg.X, groupimg.Y);
+                    for (int mx_c = 0; mx_c < groupimg.X * groupimg.Y; mx_c++)
                     {
-                        if (mexfrag.img[mx_c] == (mnt + 1))
+                        if (groupimg.img[mx_c] == (mnt + 1))
                         {
                             ellimg.img[mx_c] = 1;
 
@@ -573,18 +570,18 @@ namespace Cylevo
                     mx *= elEP.resemble;
                 }
 
-                if (resx < mx)
+                if (bestresemble < mx)
                 {
-                    resx = mx;
-                    mexflag = mexfrag.Copy();
-                    mexflag.extra_data = DestN;
-                    mexflag.Comment = "最適解かな" + mx;
+                    bestresemble = mx;
+                    bestgroupimg = groupimg.Copy();
+                    bestgroupimg.extra_data = DestN;
+                    bestgroupimg.Comment = "最適解かな" + mx;
                 }
             }
 
 
             // If no trial scores above 0, the blank image created before the loop is returned.
-            return mexflag;
+            return bestgroupimg;
         }
 
     }

@@ -28,7 +28,7 @@ namespace Cylevo
 		/// calls reuse the same array.
 		/// </summary>
 		static NSDataSet.CImage[] tms=null;
-		static NSDataSet.CImage[] ret=null;
+		static NSDataSet.CImage[] templateset=null;
 		/// <summary>
 		/// Minimal 2D vector. The * operator between two vectors is the dot product, and double *
 		/// vector scales the vector.
@@ -252,11 +252,8 @@ namespace Cylevo
 								{
 									tmpsig--;
 									Area[tmpsig]++;
-									// GravityX adds the row index j and GravityY adds the column
-									// index i; this is why Spot.x is built from GravityY and
-									// Spot.y from GravityX just below.
-									GravityX[tmpsig]+=j;
-									GravityY[tmpsig]+=i;
+									GravityX[tmpsig]+=i;
+									GravityY[tmpsig]+=j;
 								}
 							}
 						}
@@ -269,8 +266,8 @@ namespace Cylevo
 						{
 							Spot[i]=new CSpotInfo();
 
-							Spot[i].x=(double)GravityY[i]/Area[i];
-							Spot[i].y=(double)GravityX[i]/Area[i];
+							Spot[i].x=GravityX[i]/Area[i];
+							Spot[i].y=GravityY[i]/Area[i];
 							Spot[i].area=Area[i];
 							Spot[i].x_min=((int)Spot[i].x)-size;
 							Spot[i].x_max=((int)Spot[i].x)+size;
@@ -368,7 +365,7 @@ namespace Cylevo
 			trn.Element[1,1]=1;
 			trn.Element[2,2]=1;
 			// Translate to the centre, rotate, then translate back. With row vectors the product
-			// trn*rot*showost applies them in that order.
+			// trn*rot*trnback applies them in that order.
 			trn.Element[2,0]=-1*halfwindow;
 			trn.Element[2,1]=-1*halfwindow;
 
@@ -379,14 +376,14 @@ namespace Cylevo
 			rot.Element[1,1]=Math.Cos(angle);
 			rot.Element[2,2]=1;
 
-			Matrix showost=new Matrix(3,3);
-			showost.Element[0,0]=1;
-			showost.Element[1,1]=1;
-			showost.Element[2,2]=1;
-			showost.Element[2,0]=halfwindow;
-			showost.Element[2,1]=halfwindow;
+			Matrix trnback=new Matrix(3,3);
+			trnback.Element[0,0]=1;
+			trnback.Element[1,1]=1;
+			trnback.Element[2,2]=1;
+			trnback.Element[2,0]=halfwindow;
+			trnback.Element[2,1]=halfwindow;
 			
-			Matrix mat=trn*rot*showost;
+			Matrix mat=trn*rot*trnback;
 		
 			CImage sample=AffineTransform(hae,mat);
 
@@ -720,7 +717,7 @@ namespace Cylevo
 									if(signal[l]!=0 && signal[l]!=0xffff)
 									{
 										loopflag=false;
-										temp.SetSignal((int)signal[l],k,j);
+										temp.SetSignal(signal[l],k,j);
 										break;
 									}
 								}
@@ -741,11 +738,10 @@ namespace Cylevo
 				int labelnum=Convert.ToInt32(tempboul.Comment);
 				for(int k=labelnum-1;k>=0;k--)
 				{
-					int kkk=k;
-					kkk++;
-					// Label kkk becomes water+kkk; from the highest label down, a new value is
+					int label=k+1;
+					// Each label becomes water+label; from the highest label down, a new value is
 					// never a label that is still to be renumbered.
-					tempboul.SwapSignal((ushort)kkk,(ushort)(water+kkk));
+					tempboul.SwapSignal((ushort)label,(ushort)(water+label));
 				}
 				water+=labelnum;
 
@@ -914,7 +910,7 @@ namespace Cylevo
 				}
 
 				// Components with fewer than 10 counted pixels are removed.
-				double wakutare=10;
+				double minarea=10;
 
 				for(int yyy=0;yyy<wrk2.Y;yyy++)
 				{
@@ -924,7 +920,7 @@ namespace Cylevo
 						if(sig!=0)
 						{
 							sig--;
-							if(label_area[sig]<wakutare)
+							if(label_area[sig]<minarea)
 								wrk2.img[xxx+yyy*wrk2.X]=0;
 						}
 					}
@@ -1037,8 +1033,8 @@ namespace Cylevo
 			for(int i=0;i<lbl_num;i++)
 			{
 				haespotinfo[i]=new CSpotInfo();
-				haespotinfo[i].x=(double)x[i]/(double)area[i];
-				haespotinfo[i].y=(double)y[i]/(double)area[i];
+				haespotinfo[i].x=x[i]/area[i];
+				haespotinfo[i].y=y[i]/area[i];
 				haespotinfo[i].area=area[i];
 				haespotinfo[i].x_min=System.Math.Min(x_min[i],(int)haespotinfo[i].x-addsize);
 				haespotinfo[i].x_max=System.Math.Max(x_max[i],(int)haespotinfo[i].x+addsize);
@@ -1125,13 +1121,13 @@ namespace Cylevo
 					ushort[] labelconvert=new ushort[label_num];
 					for(int labelpointnext=0;labelpointnext<label_num;labelpointnext++)
 					{
-						int ziczic=i+1;
+						int newlabelvalue=i+1;
 						if(labelpointnext!=0)
 						{
 							labelmaximum++;
-							ziczic=labelmaximum;
+							newlabelvalue=labelmaximum;
 						}
-						labelconvert[labelpointnext]=(ushort)ziczic;
+						labelconvert[labelpointnext]=(ushort)newlabelvalue;
 					}
 					for(int yyy=label_num-1;yyy>=0;yyy--)
 					{
@@ -1149,9 +1145,9 @@ namespace Cylevo
 					{
 						for(int xxx=cutleft;xxx<cutright;xxx++)
 						{
-							ushort ccc=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
-							if(ccc!=0)
-								lblimg.SetSignal(ccc,xxx,yyy);
+							ushort sig=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
+							if(sig!=0)
+								lblimg.SetSignal(sig,xxx,yyy);
 						}
 					}
 					System.Console.Write(label_num.ToString());
@@ -1214,8 +1210,8 @@ namespace Cylevo
 			for(int i=0;i<lbl_num;i++)
 			{
 				haespotinfo[i]=new CSpotInfo();
-				haespotinfo[i].x=(double)x[i]/(double)area[i];
-				haespotinfo[i].y=(double)y[i]/(double)area[i];
+				haespotinfo[i].x=x[i]/area[i];
+				haespotinfo[i].y=y[i]/area[i];
 				haespotinfo[i].area=area[i];
 				haespotinfo[i].x_min=System.Math.Min(x_min[i],(int)haespotinfo[i].x-addsize);
 				haespotinfo[i].x_max=System.Math.Max(x_max[i],(int)haespotinfo[i].x+addsize);
@@ -1262,17 +1258,17 @@ namespace Cylevo
 					}
 
 
-					CImage mikagetsu=CLabelPiece.DivideBinalizedImage(haenega,haelbl,minnumber[i],minnumber[i]*20);
+					CImage divided=CLabelPiece.DivideBinalizedImage(haenega,haelbl,minnumber[i],minnumber[i]*20);
 
-					int label_num=(int)mikagetsu.extra_data;
+					int label_num=(int)divided.extra_data;
 					double[] labelpoint=new double[label_num];
 					double[] cx=new double[label_num];
 					double[] cy=new double[label_num];
-					for(int yyy=0;yyy<mikagetsu.Y;yyy++)
+					for(int yyy=0;yyy<divided.Y;yyy++)
 					{
-						for(int xxx=0;xxx<mikagetsu.X;xxx++)
+						for(int xxx=0;xxx<divided.X;xxx++)
 						{
-							int label=mikagetsu.img[xxx+yyy*mikagetsu.X];
+							int label=divided.img[xxx+yyy*divided.X];
 							if(label>0)
 							{
 								label--;
@@ -1294,13 +1290,13 @@ namespace Cylevo
 					ushort[] labelconvert=new ushort[label_num];
 					for(int labelpointnext=0;labelpointnext<label_num;labelpointnext++)
 					{
-						int ziczic=i+1;
+						int newlabelvalue=i+1;
 						if(labelpointnext!=0)
 						{
 							labelmaximum++;
-							ziczic=labelmaximum;
+							newlabelvalue=labelmaximum;
 						}
-						labelconvert[labelpointnext]=(ushort)ziczic;
+						labelconvert[labelpointnext]=(ushort)newlabelvalue;
 					}
 					for(int yyy=label_num-1;yyy>=0;yyy--)
 					{
@@ -1318,9 +1314,9 @@ namespace Cylevo
 					{
 						for(int xxx=cutleft;xxx<cutright;xxx++)
 						{
-							ushort ccc=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
-							if(ccc!=0)
-								lblimg.SetSignal(ccc,xxx,yyy);
+							ushort sig=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
+							if(sig!=0)
+								lblimg.SetSignal(sig,xxx,yyy);
 						}
 					}
 					System.Console.Write(label_num.ToString());
@@ -1386,8 +1382,8 @@ namespace Cylevo
 			for(int i=0;i<lbl_num;i++)
 			{
 				haespotinfo[i]=new CSpotInfo();
-				haespotinfo[i].x=(double)x[i]/(double)area[i];
-				haespotinfo[i].y=(double)y[i]/(double)area[i];
+				haespotinfo[i].x=x[i]/area[i];
+				haespotinfo[i].y=y[i]/area[i];
 				haespotinfo[i].area=area[i];
 				haespotinfo[i].x_min=System.Math.Min(x_min[i],(int)haespotinfo[i].x-addsize);
 				haespotinfo[i].x_max=System.Math.Max(x_max[i],(int)haespotinfo[i].x+addsize);
@@ -1487,24 +1483,24 @@ namespace Cylevo
 					}
 					else
 					{
-						CImage mikagetsu=CLabelPiece.DivideBinalizedImage(haenega,haelbl,minnumber[i],minnumber[i]*RepeatNumber);
-						label_num=(int)mikagetsu.extra_data;
+						CImage divided=CLabelPiece.DivideBinalizedImage(haenega,haelbl,minnumber[i],minnumber[i]*RepeatNumber);
+						label_num=(int)divided.extra_data;
 						// When the divider finds nothing, the whole component is used as a single
 						// seed so that EM and the relabelling still get a non-empty label set.
 						if(label_num<1)
 						{
-							mikagetsu=haelbl.Copy();
+							divided=haelbl.Copy();
 							label_num=1;
 						
 						}
 						double[] labelpoint=new double[label_num];
 						cx=new double[label_num];
 						cy=new double[label_num];
-						for(int yyy=0;yyy<mikagetsu.Y;yyy++)
+						for(int yyy=0;yyy<divided.Y;yyy++)
 						{
-							for(int xxx=0;xxx<mikagetsu.X;xxx++)
+							for(int xxx=0;xxx<divided.X;xxx++)
 							{
-								int label=mikagetsu.img[xxx+yyy*mikagetsu.X];
+								int label=divided.img[xxx+yyy*divided.X];
 								if(label>0)
 								{
 									label--;
@@ -1527,13 +1523,13 @@ namespace Cylevo
 					ushort[] labelconvert=new ushort[label_num];
 					for(int labelpointnext=0;labelpointnext<label_num;labelpointnext++)
 					{
-						int ziczic=i+1;
+						int newlabelvalue=i+1;
 						if(labelpointnext!=0)
 						{
 							labelmaximum++;
-							ziczic=labelmaximum;
+							newlabelvalue=labelmaximum;
 						}
-						labelconvert[labelpointnext]=(ushort)ziczic;
+						labelconvert[labelpointnext]=(ushort)newlabelvalue;
 					}
 					// Labels are renumbered from the highest down, so a new value that equals a
 					// lower old label is not swapped a second time.
@@ -1557,9 +1553,9 @@ namespace Cylevo
 					{
 						for(int xxx=cutleft;xxx<cutright;xxx++)
 						{
-							ushort ccc=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
-							if(ccc!=0)
-								lblimg.SetSignal(ccc,xxx,yyy);
+							ushort sig=haelbl.GetSignal(xxx-cutleft,yyy-cuttop);
+							if(sig!=0)
+								lblimg.SetSignal(sig,xxx,yyy);
 						}
 					}
 				}
@@ -1616,7 +1612,7 @@ namespace Cylevo
 
 			double[] newmeans=new double[3];
 
-			for(int looploop2=0;looploop2<EMDECISION;looploop2++)
+			for(int iteration=0;iteration<EMDECISION;iteration++)
 			{
 				CalcDenomi(ref denomi,m,sk,a,K,dat.X,dat.Y);
 				for(int k=0;k<K;k++)
@@ -1732,19 +1728,19 @@ namespace Cylevo
 			{
 				for(int j=0;j<dat.X;j++)
 				{
-					int ispus=0;
+					int maxlabel=0;
 					double max=reprate[0][j+i*dat.X];
 					if(max>0)
-						ispus=1;
+						maxlabel=1;
 					for(int k=1;k<K;k++)
 					{
 						if(max<reprate[k][j+i*dat.X])
 						{
 							max=reprate[k][j+i*dat.X];
-							ispus=k+1;
+							maxlabel=k+1;
 						}
 					}
-					ret.img[j+i*ret.X]=(ushort)ispus;
+					ret.img[j+i*ret.X]=(ushort)maxlabel;
 				}
 			}
 			return ret;
@@ -1788,7 +1784,7 @@ namespace Cylevo
 		/// </summary>
 		private static CImage MakeGaussImage(double TotalIntensity,int K,double[] a,double[][] sk,double[][] m,int X,int Y)
 		{
-			double aaa=1.0/(2*Math.PI);
+			double gaussfactor=1.0/(2*Math.PI);
 			double[] denomi=new double[X*Y];
 			double TotalIntens=0;
 			for(int i=0;i<K;i++)
@@ -1797,7 +1793,7 @@ namespace Cylevo
 				{
 					for(int k=0;k<X;k++)
 					{
-						double denomitemp=gauss_density(a[i]*aaa,sk[i],m[i],k,j);
+						double denomitemp=gauss_density(a[i]*gaussfactor,sk[i],m[i],k,j);
 						denomi[k+j*X]+=denomitemp;
 						TotalIntens+=denomitemp;
 					}
@@ -1809,7 +1805,7 @@ namespace Cylevo
 			{
 				for(int j=0;j<X;j++)
 				{
-					double result=(ushort)((double)denomi[j+i*X]*scale);
+					double result=(ushort)(denomi[j+i*X]*scale);
 					if(result>65535)
 						result=65535;
 					if(result<0)
@@ -1837,7 +1833,7 @@ namespace Cylevo
 			{
 				if(img.img[i]>0)
 				{
-					img.img[i]=(ushort)1;
+					img.img[i]=1;
 					N++;
 				}
 			}
@@ -2103,13 +2099,14 @@ namespace Cylevo
 		}
 		
 		/// <summary>
-		/// Builds the template set once and caches it in the static ret: ellipses of semi-axes 14×3
-		/// at 8 angles over half a turn, for each x-scale 1, 0.5 (scales down to 0.4; 0.25 is not
-		/// used), and then one radius-3 disc. That gives 8·2+1 = 17 templates, each 28×28.
+		/// Builds the template set once and caches it in the static templateset: ellipses of
+		/// semi-axes 14×3 at 8 angles over half a turn, for each x-scale 1, 0.5 (scales down to 0.4;
+		/// 0.25 is not used), and then one radius-3 disc. That gives 8·2+1 = 17 templates, each
+		/// 28×28.
 		/// </summary>
 		static public CImage[] MakeTemplates()
 		{
-			if(ret==null)
+			if(templateset==null)
 			{
 				int tmplsize=14;
 				CImage tmpl=new CImage(tmplsize*2,tmplsize*2);
@@ -2131,7 +2128,7 @@ namespace Cylevo
 				tempnum++;
 
 
-				ret=new CImage[tempnum];
+				templateset=new CImage[tempnum];
 				//約３の楕円のテンプレートを作成
 				for(int i=0;i<tmpl.Y;i++)
 					for(int j=0;j<tmpl.X;j++)
@@ -2185,11 +2182,11 @@ namespace Cylevo
 						rot.Element[0,1] = -Math.Sin(radin);
 						rot.Element[1,1] = Math.Cos(radin);
 						rot.Element[2,2] = 1;
-						CImage hey=Drosophila.AffineTransformNearest(tmpl,mat_before*zokusyuu*rot*mat_after);
+						CImage rotated=Drosophila.AffineTransformNearest(tmpl,mat_before*zokusyuu*rot*mat_after);
 						
 						
-						hey.Comment="template"+((radin/(2*Math.PI))*360).ToString();
-						ret[tempnum]=hey.Copy();
+						rotated.Comment="template"+((radin/(2*Math.PI))*360).ToString();
+						templateset[tempnum]=rotated.Copy();
 						tempnum++;
 					}
 					shukusyaku*=rotatebai;
@@ -2208,9 +2205,9 @@ namespace Cylevo
 							sig=1;
 						tmpl.img[j+i*tmpl.X]=sig;
 					}
-				ret[tempnum]=tmpl.Copy();
+				templateset[tempnum]=tmpl.Copy();
 			}
-			return ret;
+			return templateset;
 		}
 		static private CImage AffineTransformNearest(CImage img, Matrix mat)
 		{
@@ -2320,17 +2317,17 @@ namespace Cylevo
 										}
 									}
 								}
-								int hey=max_overlap_2[0];
-								ushort tdtd=tmpsigni[0];
+								int maxvote=max_overlap_2[0];
+								ushort maxlabel=tmpsigni[0];
 								for(int m=1;m<tmpsigniindex;m++)
 								{
-									if(hey<max_overlap_2[m])
+									if(maxvote<max_overlap_2[m])
 									{
-										hey=max_overlap_2[m];
-										tdtd=tmpsigni[m];
+										maxvote=max_overlap_2[m];
+										maxlabel=tmpsigni[m];
 									}
 								}
-								work.SetSignal(tdtd,jj,ii);
+								work.SetSignal(maxlabel,jj,ii);
 							}
 						}
 						else

@@ -181,7 +181,7 @@ namespace Melleno
                 string key = KeyName.ToUpper().Trim();
 
                 string values = string.Empty;
-                string fileip;
+                string filekey;
 
                 // The loop does not stop at the first match, so when a key appears more than once
                 // the last occurrence wins.
@@ -191,8 +191,8 @@ namespace Melleno
                     {
                         string[] buff = values.Split('=');
 
-                        fileip = buff[0].ToUpper().Trim();
-                        if (fileip.Equals(key))
+                        filekey = buff[0].ToUpper().Trim();
+                        if (filekey.Equals(key))
                         {
                             string[] cache = buff[1].Split(';');
 

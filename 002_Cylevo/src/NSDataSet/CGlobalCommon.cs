@@ -111,11 +111,11 @@ namespace NSDataSet
                 {
 
                     //Bitmapデータ作成
-                    centData = (int)img.img[ii * img.X + jj];
+                    centData = img.img[ii * img.X + jj];
                     // Values above 255 are clipped to 255, so any detail above 8 bits is lost in
                     // the display.
-                    centData = System.Convert.ToInt32(Math.Min(centData, 255));
-                    centData = System.Convert.ToInt32(Math.Max(centData, 0));
+                    centData = Math.Min(centData, 255);
+                    centData = Math.Max(centData, 0);
 
                     // The offset uses the padded stride rather than X*3, so the buffer matches the
                     // row layout the locked bitmap expects.
@@ -152,7 +152,7 @@ namespace NSDataSet
             ushort[] xx = new ushort[Num];
             for (int i = 0; i < Num; i++)
             {
-                xx[i] = (ushort)x[i];
+                xx[i] = x[i];
             }
             System.Collections.IComparer myComparer = new UshortCompare();
             Array.Sort(xx, myComparer);
@@ -196,7 +196,7 @@ namespace NSDataSet
             ushort[] xx = new ushort[Num];
             for (int i = 0; i < Num; i++)
             {
-                xx[i] = (ushort)x[i];
+                xx[i] = x[i];
             }
             System.Collections.IComparer myComparer = new UshortCompare();
             Array.Sort(xx, myComparer);
@@ -438,7 +438,7 @@ namespace NSDataSet
             {
                 // Sig is added to the existing brightness and the sum saturates at 65535. Points
                 // outside the image are silently skipped.
-                int point = (int)img.img[x + y * img.X] + Sig;
+                int point = img.img[x + y * img.X] + Sig;
                 if (point > 65535) { point = 65535; }
                 img.img[x + y * img.X] = (ushort)point;
             }
@@ -551,7 +551,7 @@ namespace NSDataSet
             if (x1_buf != x2_buf)
             {
                 e = System.Convert.ToDouble(y2_buf - y1_buf) / System.Convert.ToDouble(x2_buf - x1_buf);
-                for (ii = (Int32)(Math.Min(x1_buf, x2_buf)); ii <= (Int32)(Math.Max(x1_buf, x2_buf)); ii++)
+                for (ii = Math.Min(x1_buf, x2_buf); ii <= Math.Max(x1_buf, x2_buf); ii++)
                 {
                     dX = ii;
                     dY = (Int32)(Math.Round(System.Convert.ToDouble(y1_buf) + System.Convert.ToDouble(ii - x1_buf) * e));
@@ -563,7 +563,7 @@ namespace NSDataSet
             if (y1_buf != y2_buf)
             {
                 e = System.Convert.ToDouble(x2_buf - x1_buf) / System.Convert.ToDouble(y2_buf - y1_buf);
-                for (jj = (Int32)(Math.Min(y1_buf, y2_buf)); jj <= (Int32)(Math.Max(y1_buf, y2_buf)); jj++)
+                for (jj = Math.Min(y1_buf, y2_buf); jj <= Math.Max(y1_buf, y2_buf); jj++)
                 {
                     dY = jj;
                     dX = (Int32)(Math.Round(System.Convert.ToDouble(x1_buf) + System.Convert.ToDouble(jj - y1_buf) * e));
