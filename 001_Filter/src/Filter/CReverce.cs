@@ -23,11 +23,11 @@ namespace Filter
             NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
-            for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)
+            for (int index = 0; index < sizeX * sizeY; index++)
             {
                 // Subtracts from 65535 rather than from the image's own maximum, so 0 becomes
                 // 65535 and 65535 becomes 0.
-                tmpCombinedPixelValue[camIndex_X] = (ushort)(ushort.MaxValue - CombinedPixelValue[camIndex_X]);
+                tmpCombinedPixelValue[index] = (ushort)(ushort.MaxValue - CombinedPixelValue[index]);
             }
             tempCimg.img = tmpCombinedPixelValue;
             tempCimg.X = sizeX;
@@ -43,10 +43,10 @@ namespace Filter
             NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
-            for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)
+            for (int index = 0; index < sizeX * sizeY; index++)
             {
                 // For inputs above 255 the result wraps in the ushort cast; e.g. 300 gives 65491.
-                tmpCombinedPixelValue[camIndex_X] = (ushort)(255 - CombinedPixelValue[camIndex_X]);
+                tmpCombinedPixelValue[index] = (ushort)(255 - CombinedPixelValue[index]);
             }
             tempCimg.img = tmpCombinedPixelValue;
             tempCimg.X = sizeX;
@@ -62,10 +62,10 @@ namespace Filter
             NSDataSet.CImage tempCimg = new NSDataSet.CImage();
             ushort[] tmpCombinedPixelValue = new ushort[sizeX * sizeY];
 
-            for (int camIndex_X = 0; camIndex_X < sizeX * sizeY; camIndex_X++)
+            for (int index = 0; index < sizeX * sizeY; index++)
             {
                 // Assumes pixels are 0 or 1; any value above 1 wraps, e.g. 2 becomes 65535.
-                tmpCombinedPixelValue[camIndex_X] = (ushort)(1 - CombinedPixelValue[camIndex_X]);
+                tmpCombinedPixelValue[index] = (ushort)(1 - CombinedPixelValue[index]);
             }
             tempCimg.img = tmpCombinedPixelValue;
             tempCimg.X = sizeX;
